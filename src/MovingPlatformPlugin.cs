@@ -116,7 +116,7 @@ namespace MovingPlatform
             PlateIconSize.SettingChanged += OnPlateIconSettingChanged;
 
             _harmony = new Harmony(Guid);
-            // Applies every Harmony patch class in this assembly under the id Guid. UnpatchSelf in
+            // Applies every Harmony patch class in this assembly under the id Guid. UnpatchAll(Guid) in
             // OnDestroy removes only those.
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
@@ -143,7 +143,7 @@ namespace MovingPlatform
             BeamOpacity.SettingChanged -= OnHoleEffectSettingChanged;
             BeamColor.SettingChanged -= OnHoleEffectSettingChanged;
             PlateIconSize.SettingChanged -= OnPlateIconSettingChanged;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
             _harmony = null;
         }
 
