@@ -605,7 +605,7 @@ namespace MovingPlatform
 
         private void Update()
         {
-            if (!MovingPlatformPlugin.WorldReady)
+            if (!MovingPlatformPlugin.WorldReady && _rider == null)
             {
                 return;
             }
