@@ -67,11 +67,11 @@ public class JobTests
     {
         PadBehaviour pad = _w.Place(new Vector3(80f, 0f, 0f));
         _w.OpenPanel(pad);
-        Quaternion view = GameCamera.instance.transform.rotation;
+        Vector3 view = GameCamera.instance.transform.forward;
         _w.Run("look 90 5 5");
         Assert.True(PadEditPanel.IsOpen);
         Assert.Equal((0f, true, CursorLockMode.None, false), (Time.timeScale, Cursor.visible, Cursor.lockState, Keyboard.current.enabled));
-        Assert.Equal(view.eulerAngles, GameCamera.instance.transform.rotation.eulerAngles);
+        Assert.Equal(view, GameCamera.instance.transform.forward);
         Assert.False((bool)typeof(Character).GetMethod("TakeInput", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Player, null));
         _w.Run("type Q");
         _w.Run("click +");
@@ -142,6 +142,9 @@ public class JobTests
         TextMesh text = plate.GetComponentInChildren<TextMesh>();
         Assert.Equal(("Hi", 1f, 0f), (text.text, text.color.r, text.color.g));
         Assert.Equal(-1f, (icon.localRotation * Vector3.forward).x, 3);
+        _w.Run("set Icon.PlateIconSize 0.9");
+        Assert.Equal(1f, icon.localScale.x, 3);
+        _w.Run("set Icon.PlateIconSize 0.5");
     }
 
     [Fact]
@@ -158,6 +161,12 @@ public class JobTests
         Color beam = fx.Find("beam").GetComponent<Renderer>().sharedMaterial.GetColor("_Color");
         Assert.Equal((1f, 0f, 0.02f), (beam.r, beam.g, beam.a));
         Assert.Equal(5f, fx.Find("beam").GetComponent<MeshFilter>().sharedMesh.bounds.size.y, 3);
+        _w.Run("set Effect.HoleLight true");
+        _w.Run("set Effect.HoleEffectIntensity 2");
+        Light light = fx.GetComponentInChildren<Light>();
+        Assert.Equal((true, 2f, -0.3f), (light.enabled, light.intensity, light.transform.localPosition.y));
+        _w.Run("set Effect.HoleLight false");
+        _w.Run("set Effect.HoleEffectIntensity 1");
         _w.Run("set Effect.HoleEffect false");
         Assert.False(fx.gameObject.activeSelf);
         _w.Run("set Effect.HoleEffect true");

@@ -11,8 +11,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization,
-            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool,
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9,
+            Legs, Hands, Trophy, Torch, Misc, Tool,
         }
 
         [Serializable]

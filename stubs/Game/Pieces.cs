@@ -23,7 +23,6 @@ public class ZNetView : MonoBehaviour
 
     private void Awake() => m_zdo = new ZDO();
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null;
 }
 
 public class Piece : MonoBehaviour

@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         /// <summary>Resizes <paramref name="tex"/> to the image and stores its pixels; false on bad data.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {

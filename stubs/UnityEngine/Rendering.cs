@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum LightProbeUsage { Off, BlendProbes }
 }
 
@@ -77,15 +77,6 @@ namespace UnityEngine
 
         public Mesh() { }
 
-        internal Mesh(Mesh source)
-        {
-            _vertices = source._vertices;
-            _normals = source._normals;
-            _uv = source._uv;
-            _triangles = source._triangles;
-            bounds = source.bounds;
-        }
-
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
@@ -106,41 +97,11 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-
-        /// <summary>Each vertex gets the normalized sum of the face normals (clockwise front faces) around it.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-                Vector3 face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]).normalized;
-                n[a] += face;
-                n[b] += face;
-                n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
     }
 
     public class MeshFilter : Component
     {
-        [NonSerialized] private Mesh _instance;
-
         public Mesh sharedMesh { get; set; }
-
-        /// <summary>First read gives this filter its own copy of the shared mesh.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (_instance == null || sharedMesh != _instance)
-                    sharedMesh = _instance = sharedMesh == null ? new Mesh() : new Mesh(sharedMesh) { name = sharedMesh.name + " Instance" };
-                return _instance;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -169,9 +130,9 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightRenderMode { ForcePixel }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -186,7 +147,7 @@ namespace UnityEngine
 
     public class LODGroup : Component { }
 
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAlignment { Center }
 
     public class TextMesh : Component
     {

@@ -4,11 +4,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8, ARGB32, RGBA32 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { Alpha8, RGBA32 }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Linear }
 
     public class Texture : Object
     {
@@ -63,7 +63,6 @@ namespace UnityEngine
         private int Wrap(int c, int size) =>
             wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(c, 0, size - 1) : (c % size + size) % size;
 
-        public Color GetPixel(int x, int y) { CheckReadable(); return Pixels[Index(x, y)]; }
         public void SetPixel(int x, int y, Color color) { CheckReadable(); Pixels[Index(x, y)] = color; }
 
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])Pixels.Clone(); }
