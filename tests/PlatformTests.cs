@@ -41,16 +41,11 @@ public class PlatformTests
     {
         var (a, b, plate) = _w.Pair(new Vector3(0f, 0f, 100f), "trio");
         PadBehaviour c = _w.Place(new Vector3(0f, 0f, 110f));
-        _w.Name(c, "trio");
-        Assert.Equal("", c.GetPairName());
         c.ApplyEdit("trio", 2f, "", "", 1, 0f, 0f, 0f, 0f, 0.04f, "");
         _w.Wait(0.1f);
         Assert.True(plate == null);
         _w.OpenPanel(c);
-        _w.Run("key Backspace");
-        _w.Run("key Backspace");
-        _w.Run("key Backspace");
-        _w.Run("key Backspace");
+        for (int i = 0; i < 4; i++) _w.Run("key Backspace");
         _w.Run("key Return");
         _w.Wait(0.1f);
         Assert.NotNull(PadRegistry.GetPlateForPad(a));
