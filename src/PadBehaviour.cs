@@ -164,8 +164,6 @@ namespace MovingPlatform
         public string GetHoverText()
         {
             string text = Lang.T("base_name");
-            string pairName = GetPairName();
-            if (!string.IsNullOrEmpty(pairName)) text += "\n" + Lang.T("hover_pair", pairName);
             return text + "\n[<color=yellow>E</color>] " + Lang.T("hover_set");
         }
 

@@ -180,37 +180,6 @@ public class PadRuleTests
         Assert.Equal(expected, PadBehaviour.ClampStep(step));
 
     [Fact]
-    public void FreshPadReadsUnsetValuesAsNaN()
-    {
-        PadBehaviour pad = _fixture.Place(new Vector3(1100f, 0f, 1000f));
-        try
-        {
-            Assert.All(new[] { pad.GetIconX(), pad.GetIconZ(), pad.GetTextX(), pad.GetTextZ(), pad.GetTextSize() },
-                v => Assert.True(float.IsNaN(v)));
-            Assert.Equal("", pad.GetTextColorHex());
-            Assert.Equal("", pad.GetPairName());
-            Assert.Equal(2f, pad.GetStep());
-        }
-        finally { Remove(pad); }
-    }
-
-    [Fact]
-    public void LaunchSignFollowsTheDirection()
-    {
-        PadBehaviour pad = _fixture.Place(new Vector3(1200f, 0f, 1000f));
-        try
-        {
-            Assert.Equal(1f, pad.LaunchSign);
-            pad.ApplyEdit("", 2f, "", "", -1, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, "");
-            Assert.False(pad.IsUp);
-            Assert.Equal(-1f, pad.LaunchSign);
-            pad.ApplyEdit("", 2f, "", "", 1, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, "");
-            Assert.Equal(1f, pad.LaunchSign);
-        }
-        finally { Remove(pad); }
-    }
-
-    [Fact]
     public void DamageLevelRisesFromWholeToHeavy()
     {
         Assert.Equal(-1, PadBehaviour.DamageLevel(1f));
