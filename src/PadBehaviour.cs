@@ -163,8 +163,7 @@ namespace MovingPlatform
 
         public string GetHoverText()
         {
-            string text = Lang.T("base_name");
-            return text + "\n[<color=yellow>E</color>] " + Lang.T("hover_set");
+            return GetHoverName() + "\n[<color=yellow>E</color>] " + Lang.T("hover_set");
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
