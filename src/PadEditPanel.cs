@@ -368,7 +368,7 @@ namespace MovingPlatform
 
         private static List<ItemIcon> GetTabIcons(int tab)
         {
-            if (_tabIconsDb == _itemIconsDb && _tabIconsTab == tab) return _tabIcons;
+            if (_tabIconsDb != null && _tabIconsDb == ObjectDB.instance && _tabIconsTab == tab) return _tabIcons;
             _tabIcons.Clear();
             foreach (var ic in GetItemIcons())
                 if (GetTab(ic.Type) == tab) _tabIcons.Add(ic);

@@ -708,6 +708,12 @@ namespace MovingPlatform
                         // plate whose _rider is null.
                         StartRide(player);
                         StartMove();
+                        if (!_moving)
+                        {
+                            // 相手のパッドがなく出発しなかったので、乗客をすぐ解放する。
+                            EndRide();
+                        }
+
                         return;
                     }
                 }
@@ -925,6 +931,12 @@ namespace MovingPlatform
             {
                 MovingPlatformPlugin.DestroyMaterial(_iconMaterial);
                 _iconMaterial = null;
+            }
+
+            // アイコンのクワッドは板ごとに作るので、ここで解放する。
+            if (_iconFilter != null && _iconFilter.sharedMesh != null)
+            {
+                UnityEngine.Object.Destroy(_iconFilter.sharedMesh);
             }
 
             if (_plateTextMaterial != null)

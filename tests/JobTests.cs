@@ -118,6 +118,17 @@ public class JobTests
         Assert.Same(b, plate.CurrentPad);
         Assert.Null(Player.transform.parent);
         Assert.Equal(plate.transform.position, Player.transform.position);
+
+        // A plate whose other slot is empty does not leave, and does not keep the player either.
+        PadBehaviour c = _w.Place(new Vector3(200f, 0f, 20f));
+        PlateBehaviour lone = PlateBehaviour.Create(c, b, "job7lone");
+        lone.SetPads(c, null);
+        _w.Goto(c.transform.position + new Vector3(0f, 0f, -2.5f));
+        _w.Wait(0.3f);
+        _w.Goto(lone.transform.position);
+        _w.Wait(0.5f);
+        Assert.Null(Player.transform.parent);
+        Object.Destroy(lone.gameObject);
     }
 
     [Fact]
