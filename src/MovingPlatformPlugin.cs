@@ -343,16 +343,16 @@ namespace MovingPlatform
             var points = new List<Vector3>();
             // Points lie on the outer square (±1) at the plate top, 0.0807. The four corners come
             // first, then the four edge midpoints.
-            float toAbove = 1f;
-            float float80 = 0.0807f;
-            points.Add(new Vector3(-toAbove, float80, -toAbove));
-            points.Add(new Vector3(toAbove, float80, -toAbove));
-            points.Add(new Vector3(-toAbove, float80, toAbove));
-            points.Add(new Vector3(toAbove, float80, toAbove));
-            points.Add(new Vector3(-toAbove, float80, 0f));
-            points.Add(new Vector3(toAbove, float80, 0f));
-            points.Add(new Vector3(0f, float80, -toAbove));
-            points.Add(new Vector3(0f, float80, toAbove));
+            float outer = 1f;
+            float plateTop = 0.0807f;
+            points.Add(new Vector3(-outer, plateTop, -outer));
+            points.Add(new Vector3(outer, plateTop, -outer));
+            points.Add(new Vector3(-outer, plateTop, outer));
+            points.Add(new Vector3(outer, plateTop, outer));
+            points.Add(new Vector3(-outer, plateTop, 0f));
+            points.Add(new Vector3(outer, plateTop, 0f));
+            points.Add(new Vector3(0f, plateTop, -outer));
+            points.Add(new Vector3(0f, plateTop, outer));
 
             for (int i = 0; i < points.Count; i++)
             {
@@ -375,7 +375,7 @@ namespace MovingPlatform
             float beamLength = HoleEffectLength != null ? HoleEffectLength.Value : 3.5f;
             float glowIntensity = HoleEffectIntensity != null ? HoleEffectIntensity.Value : 2.5f;
 
-            float floatY = 0.0807f;
+            float plateTop = 0.0807f;
 
             var fx = new GameObject("hole_fx");
             fx.layer = layer;
@@ -387,7 +387,7 @@ namespace MovingPlatform
             var beamGo = new GameObject("beam");
             beamGo.layer = layer;
             beamGo.transform.SetParent(fx.transform, false);
-            beamGo.transform.localPosition = new Vector3(0f, floatY, 0f);
+            beamGo.transform.localPosition = new Vector3(0f, plateTop, 0f);
             beamGo.transform.localRotation = Quaternion.identity;
             beamGo.transform.localScale = Vector3.one;
             MeshFilter filter = beamGo.AddComponent<MeshFilter>();
@@ -402,7 +402,7 @@ namespace MovingPlatform
             lightGo.layer = layer;
             lightGo.transform.SetParent(fx.transform, false);
             // The light sits 0.3 above the beam base.
-            lightGo.transform.localPosition = new Vector3(0f, floatY + 0.3f, 0f);
+            lightGo.transform.localPosition = new Vector3(0f, plateTop + 0.3f, 0f);
             lightGo.transform.localRotation = Quaternion.identity;
             var l = lightGo.AddComponent<Light>();
             l.type = LightType.Point;
@@ -410,11 +410,11 @@ namespace MovingPlatform
             l.intensity = glowIntensity;
             l.renderMode = LightRenderMode.ForcePixel;
             // 不照角色层
-            int inverseCullLayer = LayerMask.NameToLayer("character");
-            int inverseCullNetLayer = LayerMask.NameToLayer("character_net");
+            int characterLayer = LayerMask.NameToLayer("character");
+            int characterNetLayer = LayerMask.NameToLayer("character_net");
             int cullMask = ~0;
-            if (inverseCullLayer >= 0) cullMask &= ~(1 << inverseCullLayer);
-            if (inverseCullNetLayer >= 0) cullMask &= ~(1 << inverseCullNetLayer);
+            if (characterLayer >= 0) cullMask &= ~(1 << characterLayer);
+            if (characterNetLayer >= 0) cullMask &= ~(1 << characterNetLayer);
             l.cullingMask = cullMask;
             // Range follows the beam length but never drops below 2 m: 3.5 m gives 3.15, and 1 m
             // gives 2.
@@ -777,8 +777,8 @@ namespace MovingPlatform
             // c = 31.5 is the centre between the two middle pixels. The ring spans radii 19.2 to
             // 29.44 px, that is 0.30 and 0.46 of 64.
             float c = res * 0.5f - 0.5f;
-            float rInner = 29.44f;
-            float rDot = 19.2f;
+            float ringOuter = 29.44f;
+            float ringInner = 19.2f;
             for (int y = 0; y < res; y++)
             {
                 for (int x = 0; x < res; x++)
@@ -786,7 +786,7 @@ namespace MovingPlatform
                     float dx = x - c;
                     float dy = y - c;
                     float d = Mathf.Sqrt(dx * dx + dy * dy);
-                    bool onRing = d <= rInner && d >= rDot;
+                    bool onRing = d <= ringOuter && d >= ringInner;
                     tex.SetPixel(x, y, onRing ? fg : bg);
                 }
             }
