@@ -45,13 +45,13 @@ namespace MovingPlatform
 
             // 自愈：清掉已销毁的底座引用，重新激活被停用的底座
             var padSnapshot = PadBehaviour.All.ToArray();
-            foreach (var dead in padSnapshot)
+            foreach (var pad in padSnapshot)
             {
-                if (dead == null) { PadBehaviour.All.Remove(dead); continue; }
-                if (!dead.gameObject.activeSelf)
+                if (pad == null) { PadBehaviour.All.Remove(pad); continue; }
+                if (!pad.gameObject.activeSelf)
                 {
-                    MovingPlatformPlugin.Log?.LogWarning("[底座] " + dead.name + " 处于未激活状态，重新激活");
-                    dead.gameObject.SetActive(true);
+                    MovingPlatformPlugin.Log?.LogWarning("[底座] " + pad.name + " 处于未激活状态，重新激活");
+                    pad.gameObject.SetActive(true);
                 }
             }
 

@@ -28,8 +28,7 @@ namespace MovingPlatform
         /// <summary>移動速度 (m/s)。</summary>
         private const float MoveSpeed = 4f;
         /// <summary>
-        /// A path point counts as reached once the plate is within this distance (0.02 m); it is
-        /// also the lower bound for the text size in UpdatePlateLayout.
+        /// A path point counts as reached once the plate is within this distance (0.02 m).
         /// </summary>
         private const float ArriveDistance = 0.02f;
 
@@ -184,8 +183,8 @@ namespace MovingPlatform
             visual.transform.localPosition = Vector3.zero;
             visual.transform.localRotation = Quaternion.identity;
             visual.transform.localScale = Vector3.one;
-            MeshFilter mesh = visual.AddComponent<MeshFilter>();
-            mesh.sharedMesh = MeshFactory.PlateMesh;
+            MeshFilter filter = visual.AddComponent<MeshFilter>();
+            filter.sharedMesh = MeshFactory.PlateMesh;
             MeshRenderer renderer = visual.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = MovingPlatformPlugin.CreateRingMaterial() ?? MovingPlatformPlugin.GetNeutralMaterial();
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -193,9 +192,9 @@ namespace MovingPlatform
 
             // A convex collider on the visual child is what IsPlayerStanding detects through
             // IsChildOf.
-            MeshCollider cmesh = visual.AddComponent<MeshCollider>();
-            cmesh.sharedMesh = mesh.sharedMesh;
-            cmesh.convex = true;
+            MeshCollider meshCollider = visual.AddComponent<MeshCollider>();
+            meshCollider.sharedMesh = filter.sharedMesh;
+            meshCollider.convex = true;
 
             PlateBehaviour created = go.AddComponent<PlateBehaviour>();
             created._pairName = pairName;
@@ -218,8 +217,8 @@ namespace MovingPlatform
             iconGo.transform.localRotation = Quaternion.identity;
             iconGo.transform.localScale = Vector3.one;
 
-            MeshFilter iconMesh = iconGo.AddComponent<MeshFilter>();
-            iconMesh.sharedMesh = MeshFactory.CreateQuad(IconMeshSize);
+            MeshFilter iconFilter = iconGo.AddComponent<MeshFilter>();
+            iconFilter.sharedMesh = MeshFactory.CreateQuad(IconMeshSize);
 
             MeshRenderer iconRenderer = iconGo.AddComponent<MeshRenderer>();
             iconRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -227,7 +226,7 @@ namespace MovingPlatform
             iconRenderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
             iconRenderer.sharedMaterial = MovingPlatformPlugin.CreateDecalMaterial(Color.white, 3100, "mp_plate_icon");
             created._iconQuad = iconGo.transform;
-            created._iconFilter = iconMesh;
+            created._iconFilter = iconFilter;
             created._iconRenderer = iconRenderer;
             created._iconMaterial = iconRenderer.sharedMaterial;
 
@@ -410,7 +409,7 @@ namespace MovingPlatform
             iconZ = Mathf.Clamp(iconZ, -0.85f, 0.85f);
             textX = Mathf.Clamp(textX, -0.85f, 0.85f);
             textZ = Mathf.Clamp(textZ, -0.85f, 0.85f);
-            textSize = Mathf.Clamp(textSize, ArriveDistance, 0.1f);
+            textSize = Mathf.Clamp(textSize, 0.02f, 0.1f);
 
             if (_iconQuad != null)
             {
